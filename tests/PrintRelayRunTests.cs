@@ -34,10 +34,11 @@ namespace PrintRelay.Tests
                 timeout));
         }
 
-        private Process Start(string fileName, string arguments)
+        private Process Start(string fileName, string arguments, bool redirectOutput)
         {
             ProcessStartInfo startInfo = new ProcessStartInfo(fileName, arguments);
             startInfo.UseShellExecute = false;
+            startInfo.RedirectStandardOutput = redirectOutput;
             startInfo.EnvironmentVariables["HOME"] = FHome;
             return Process.Start(startInfo);
         }
@@ -46,10 +47,20 @@ namespace PrintRelay.Tests
         {
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PrintRelay.exe");
 
-            using (Process process = Start("mono", string.Format("\"{0}\" {1}", exe, arguments)))
+            using (Process process = Start("mono", string.Format("\"{0}\" {1}", exe, arguments), false))
             {
                 Assert.True(process.WaitForExit(60000));
             }
+        }
+
+        private static void Stop(Process process)
+        {
+            if (!process.HasExited)
+            {
+                process.Kill();
+            }
+
+            process.WaitForExit();
         }
 
         [Fact]
@@ -72,6 +83,52 @@ namespace PrintRelay.Tests
             RunPrintRelay("");
 
             Assert.False(File.Exists(FLogFile));
+        }
+
+        [Fact]
+        public void RelaysTheDocumentsToARunningCalvoVia()
+        {
+            WriteSettings(15);
+            string start = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "CalvoVia", "start");
+            Process calvoVia = Start(start, "", true);
+
+            try
+            {
+                Assert.Contains("waiting", calvoVia.StandardOutput.ReadLine());
+
+                RunPrintRelay("first.pdf second.pdf");
+            }
+            finally
+            {
+                Stop(calvoVia);
+            }
+
+            string received = calvoVia.StandardOutput.ReadToEnd();
+            Assert.Contains(" first.pdf", received);
+            Assert.Contains(" second.pdf", received);
+            Assert.Contains("Sending document(s) to a running instance of CalvoVia", File.ReadAllText(FLogFile));
+            Assert.DoesNotMatch("name=\"[0-9]+\"", File.ReadAllText(ValuesFile));
+        }
+
+        [Fact]
+        public void DeletesTheValueThatTheReceiverLeavesAfterTimeout()
+        {
+            WriteSettings(1);
+            string idle = Path.Combine(FHome, "CalvoViaIdle");
+            File.Copy("/bin/sleep", idle);
+            Process calvoVia = Start(idle, "60", false);
+
+            try
+            {
+                RunPrintRelay("first.pdf");
+            }
+            finally
+            {
+                Stop(calvoVia);
+            }
+
+            Assert.Contains("reg key STILL present. Deleting...", File.ReadAllText(FLogFile));
+            Assert.DoesNotMatch("name=\"[0-9]+\"", File.ReadAllText(ValuesFile));
         }
     }
 }
