@@ -50,9 +50,11 @@ namespace PrintRelay
 
         public static void DeleteRegValue(string valueName)
         {
+            RegistryKey registryRootKeyUser = null;
+
             try
             {
-                RegistryKey registryRootKeyUser = GetRegistryRootKeyUser(true);
+                registryRootKeyUser = GetRegistryRootKeyUser(true);
 
                 if (registryRootKeyUser != null)
                 {
@@ -66,6 +68,13 @@ namespace PrintRelay
                 ProjectData.SetProjectError(ex);
                 Exception exception = ex;
                 ProjectData.ClearProjectError();
+            }
+            finally
+            {
+                if (registryRootKeyUser != null)
+                {
+                    registryRootKeyUser.Close();
+                }
             }
         }
 
