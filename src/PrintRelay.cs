@@ -115,7 +115,6 @@ namespace PrintRelay
                         catch (Exception ex)
                         {
                             ProjectData.SetProjectError(ex);
-                            Exception exception = ex;
                             ProjectData.ClearProjectError();
                         }
 

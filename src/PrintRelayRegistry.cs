@@ -40,7 +40,6 @@ namespace PrintRelay
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
                 registryKey = null;
                 ProjectData.ClearProjectError();
             }
@@ -66,7 +65,6 @@ namespace PrintRelay
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
                 ProjectData.ClearProjectError();
             }
             finally
@@ -101,7 +99,6 @@ namespace PrintRelay
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
                 text = defaultValue;
                 ProjectData.ClearProjectError();
             }
@@ -139,7 +136,6 @@ namespace PrintRelay
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
                 result = defaultValue;
                 ProjectData.ClearProjectError();
             }
@@ -161,7 +157,6 @@ namespace PrintRelay
         public static bool SetSTRINGKeyValue(string valueName, string value)
         {
             RegistryKey registryKey = null;
-            int num = 0;
 
             try
             {
@@ -175,9 +170,7 @@ namespace PrintRelay
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
-                num = 1;
-                throw exception;
+                throw ex;
             }
             finally
             {
@@ -187,7 +180,7 @@ namespace PrintRelay
                 }
             }
 
-            return num == 0;
+            return true;
         }
 
         /// <summary>
@@ -196,7 +189,6 @@ namespace PrintRelay
         public static bool SetDWORDKeyValue(string valueName, int value)
         {
             RegistryKey registryKey = null;
-            int num = 0;
 
             try
             {
@@ -210,9 +202,7 @@ namespace PrintRelay
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
-                num = 1;
-                throw exception;
+                throw ex;
             }
             finally
             {
@@ -222,7 +212,7 @@ namespace PrintRelay
                 }
             }
 
-            return num == 0;
+            return true;
         }
     }
 }
