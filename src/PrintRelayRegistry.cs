@@ -125,7 +125,7 @@ namespace PrintRelay
             try
             {
                 registryKey = GetRegistryRootKeyUser(false);
-                object objectValue = System.Runtime.CompilerServices.RuntimeHelpers.GetObjectValue(registryKey.GetValue(valueName));
+                object objectValue = registryKey.GetValue(valueName);
 
                 // When the value is absent, result keeps defaultValue from its initialisation.
                 if (objectValue != null && !int.TryParse(Conversions.ToString(objectValue), out result))
