@@ -7,7 +7,7 @@ namespace PrintRelay
     [StandardModule]
     internal sealed class PrintRelay
     {
-        private const long WM_PRINT_RELAY = 44444L;
+        private const uint WM_PRINT_RELAY = 44444u;
         private const int PRINT_RELAY_ID = -55555;
         private const string TIME_OUT_REGISTRY_KEY_NAME = "Timeout";
         private const int PRINT_RELAY_TIME_OUT_DEFAULT_VALUE = 15;
@@ -102,14 +102,12 @@ namespace PrintRelay
 
                             // Tell CalvoVia to process print to loan file.
                             // Generic argument identifier that CalvoVia will use to recognize the call.
-                            int printRelayID = PRINT_RELAY_ID;
-                            // The message number is passed as a literal equal to WM_PRINT_RELAY;
-                            // the receiver gets the relay id in wParam and the same millisecond
+                            // The receiver gets the relay id in wParam and the same millisecond
                             // value in lParam, from which it can rebuild the registry value name.
                             PostMessage(
                                 process.MainWindowHandle,
-                                44444u,
-                                new IntPtr(printRelayID),
+                                WM_PRINT_RELAY,
+                                new IntPtr(PRINT_RELAY_ID),
                                 new IntPtr(timeMilliseconds));
                         }
                         catch (Exception ex)
