@@ -65,10 +65,10 @@ namespace PrintRelay
 
                 int sessionId = System.Diagnostics.Process.GetCurrentProcess().SessionId;
                 System.Diagnostics.Process[] processes = System.Diagnostics.Process.GetProcesses();
-                bool foundBP = false;
+                bool foundInstance = false;
 
                 // All arguments are joined with semicolons into one string for the receiver.
-                string arg1 = string.Join(";",
+                string documentPaths = string.Join(";",
                     My.MyProject.Application.CommandLineArgs);
 
                 DateTime timeStampNow = DateTime.Now;
@@ -83,7 +83,7 @@ namespace PrintRelay
 
                 string KeyName = timeMilliseconds.ToString();
 
-                Log(string.Format("'{0}' received from pdf printer.", arg1));
+                Log(string.Format("'{0}' received from pdf printer.", documentPaths));
 
                 foreach (System.Diagnostics.Process process in processes)
                 {
@@ -95,10 +95,10 @@ namespace PrintRelay
                         {
                             Log(string.Format("Sending document(s) to a running instance of CalvoVia via reg key '{0}'.", KeyName));
 
-                            foundBP = true;
+                            foundInstance = true;
 
                             // CalvoVia Print to Loan File will read the reg key name and then delete it.
-                            PrintRelayRegistry.SetSTRINGKeyValue(KeyName, arg1);
+                            PrintRelayRegistry.SetSTRINGKeyValue(KeyName, documentPaths);
 
                             // Tell CalvoVia to process print to loan file.
                             // Generic argument identifier that CalvoVia will use to recognize the call.
@@ -120,14 +120,14 @@ namespace PrintRelay
                     }
                 }
 
-                if (!foundBP)
+                if (!foundInstance)
                 {
                     Log("CalvoVia instance not found. Document(s) will be deleted.");
                 }
 
                 // Gives the receiver a short head start before the timeout wait begins in CleanUp.
                 System.Threading.Thread.Sleep(2000);
-                CleanUp(foundBP, KeyName);
+                CleanUp(foundInstance, KeyName);
 
                 Log("********** END PDF PRINTER EVENT LOG **********");
             }
@@ -136,11 +136,11 @@ namespace PrintRelay
         /// <summary>
         /// When no instance was found no registry value was written, so only the final step runs.
         /// </summary>
-        private static void CleanUp(bool foundBP, string docKeyName)
+        private static void CleanUp(bool foundInstance, string docKeyName)
         {
             Log("Cleanup process started.");
 
-            if (foundBP)
+            if (foundInstance)
             {
                 DateTime timeIn = DateTime.Now;
 
